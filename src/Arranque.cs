@@ -386,6 +386,29 @@ namespace Dalrazo.Api.Aplicacion
             return DameOpcionesDeConfiguracionDeAplicacionPorDefecto(p_entorno, p_modulos);
         }
 
+        private ProveedorDeOpcionesDeConfiguracion DameOpcionesDeConfiguracionDeAplicacionPorDefecto(IWebHostEnvironment p_entorno, IEnumerable<IModulo> p_modulos)
+        {
+            var v_opcionesParaArranque = new ProveedorDeOpcionesDeConfiguracion();
+
+            v_opcionesParaArranque.Idiomas().Usa();
+            v_opcionesParaArranque.Documentacion().Usa();
+            v_opcionesParaArranque.Trazas().Usa();
+            v_opcionesParaArranque.ArchivosEstaticos().Add(this);
+            v_opcionesParaArranque.Configuraciones()
+                .Add(p_aplicacion => p_aplicacion.UseRouting().UseCors().UseAuthentication().UseAuthorization().UseEndpoints(p_rutas => p_rutas.MapControllers()));
+
+            foreach (IModulo v_modulo in p_modulos)
+            {
+                v_modulo.ConfiguraAplicacion(v_opcionesParaArranque, p_entorno);
+            }
+
+            AjustarOpcionesDeConfiguracionDeAplicacionPorDefecto(v_opcionesParaArranque, p_entorno, p_modulos);
+
+            return v_opcionesParaArranque;
+        }
+
+        public virtual string CarpetaDeArchivosEstaticos => System.IO.Path.Combine(raizContenido, "wwwroot");
+
         protected virtual void AjustarOpcionesDeConfiguracionDeAplicacionPorDefecto(ProveedorDeOpcionesDeConfiguracion p_opciones, IWebHostEnvironment p_entorno, IEnumerable<IModulo> p_modulos)
         {
         }
