@@ -2,7 +2,6 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.OpenApi;
 using Refit;
 using Swashbuckle.AspNetCore.SwaggerGen;
-using System.IO;
 
 namespace Dalrazo.Api.Modelos
 {

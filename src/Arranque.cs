@@ -317,7 +317,17 @@ namespace Dalrazo.Api.Aplicacion
             // known to contain at least one ServicioAttribute.
             Assembly[] v_ensamblados = BuscaEnsambladosConTiposDecoradosCon<ServicioAttribute>().ToArray();
             IEnumerable<(Type, IEnumerable<ServicioAttribute>)> v_tiposConInyeccion = v_ensamblados
-                .SelectMany(p_ensamblado => p_ensamblado.GetExportedTypes())
+                .SelectMany(p_ensamblado =>
+                {
+                    try
+                    {
+                        return p_ensamblado.GetExportedTypes();
+                    }
+                    catch (ReflectionTypeLoadException ex)
+                    {
+                        return ex.Types.OfType<Type>().ToArray();
+                    }
+                })
                 .Select(p_tipo => (p_tipo, p_tipo.GetCustomAttributes<ServicioAttribute>()))
                 .Where(p => p.Item2.Any());
 
@@ -462,7 +472,7 @@ namespace Dalrazo.Api.Aplicacion
                     {
                         // When some types fail to load, the ones that did load are still examined
                         // instead of dropping the whole assembly.
-                        v_tiposExportados = ex.Types;
+                        v_tiposExportados = ex.Types.OfType<Type>().ToArray();
                     }
 
                     if (v_tiposExportados is not null)
