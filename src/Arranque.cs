@@ -417,7 +417,7 @@ namespace Dalrazo.Api.Aplicacion
             return v_opcionesParaArranque;
         }
 
-        public virtual string CarpetaDeArchivosEstaticos => System.IO.Path.Combine(raizContenido, "wwwroot");
+        public virtual string CarpetaDeArchivosEstaticos => Path.Combine(raizContenido, "wwwroot");
 
         protected virtual void AjustarOpcionesDeConfiguracionDeAplicacionPorDefecto(ProveedorDeOpcionesDeConfiguracion p_opciones, IWebHostEnvironment p_entorno, IEnumerable<IModulo> p_modulos)
         {

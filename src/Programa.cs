@@ -1,4 +1,3 @@
-
 namespace Dalrazo.Api.Aplicacion
 {
     public class Programa
