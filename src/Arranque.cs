@@ -331,11 +331,8 @@ namespace Dalrazo.Api.Aplicacion
                 .Select(p_tipo => (p_tipo, p_tipo.GetCustomAttributes<ServicioAttribute>()))
                 .Where(p => p.Item2.Any());
 
-            foreach ((Type, IEnumerable<ServicioAttribute>) v_tipoConAtributos in v_tiposConInyeccion)
+            foreach ((Type v_tipoAInyectar, IEnumerable<ServicioAttribute> v_atributosDeInyeccion) in v_tiposConInyeccion)
             {
-                Type v_tipoAInyectar = v_tipoConAtributos.Item1;
-                IEnumerable<ServicioAttribute> v_atributosDeInyeccion = v_tipoConAtributos.Item2;
-
                 foreach (ServicioAttribute v_atributoDeInyeccion in v_atributosDeInyeccion)
                 {
                     Type v_tipoIncluyendoGenericosSiNecesario = v_tipoAInyectar;
